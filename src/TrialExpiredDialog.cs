@@ -130,15 +130,17 @@ namespace LowVisionZoom
 
         private void OnEnterKey()
         {
-            // Not reset if the key dialog throws, which would leave activations ignored for this
-            // window afterwards.
             _keyDialogOpen = true;
-            using (var dlg = new LicenseDialog(_license))
+            try
             {
+                using var dlg = new LicenseDialog(_license);
                 // Owned by this dialog, so it doesn't show up as its own taskbar entry.
                 dlg.ShowDialog(this);
             }
-            _keyDialogOpen = false;
+            finally
+            {
+                _keyDialogOpen = false;
+            }
 
             // A key entered here means this notice has done its job.
             if (_license.IsLicensed)

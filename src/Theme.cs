@@ -41,9 +41,9 @@ namespace LowVisionZoom
             control.ForeColor = fore;
             if (control is ToolStrip strip)
             {
-                // Mono's ToolStrip hides Control's colours behind its own properties.
-                strip.BackColor = back;
-                strip.ForeColor = fore;
+                // Mono's ToolStrip keeps colours of its own, and paints Empty as it is.
+                strip.BackColor = back.IsEmpty ? SystemColors.Control : back;
+                strip.ForeColor = fore.IsEmpty ? SystemColors.ControlText : fore;
                 foreach (ToolStripItem item in strip.Items)
                 {
                     item.BackColor = back;

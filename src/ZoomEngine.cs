@@ -56,6 +56,7 @@ namespace LowVisionZoom
 
         public void MovePointer(int x, int y)
         {
+            if (x == _x && y == _y) return;
             _x = x;
             _y = y;
             if (CanZoom && Level > 1f) Apply();

@@ -180,15 +180,18 @@ namespace LowVisionZoom.Tests
         }
 
         [Fact]
-        public void DarkThemeColoursTheMenuAndWindows()
+        public void DarkThemeColoursTheMenuAndWindows_AndLightRestoresTheSystemColours()
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize"))
-            {
-                key.SetValue("AppsUseLightTheme", 0);
-            }
+            using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+            key.SetValue("AppsUseLightTheme", 0);
             using var context = Host.Start();
-            Assert.Equal(Color.FromArgb(32, 32, 32), Host.Tray(context).ContextMenuStrip.BackColor);
+            var menu = Host.Tray(context).ContextMenuStrip;
+            Assert.Equal(Color.FromArgb(32, 32, 32), menu.BackColor);
             Assert.Equal(Color.FromArgb(32, 32, 32), Host.Open<AboutForm>()!.BackColor);
+
+            key.SetValue("AppsUseLightTheme", 1);
+            Theme.Apply(menu);
+            Assert.Equal(SystemColors.ControlText, menu.ForeColor);
         }
 
         [Fact]

@@ -33,21 +33,15 @@ namespace LowVisionZoom.Tests
         public void FailingMagnificationMakesTheEngineUnavailableOnce()
         {
             Environment.SetEnvironmentVariable("WINHOST_MAG_FAIL", "1");
-            try
-            {
-                using var engine = new ZoomEngine();
-                int raised = 0;
-                engine.Unavailable += () => raised++;
-                engine.ZoomIn();
-                engine.ZoomIn();
-                Assert.False(engine.IsAvailable);
-                Assert.Equal(1f, engine.Level);
-                Assert.Equal(1, raised);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("WINHOST_MAG_FAIL", null);
-            }
+            using var engine = new ZoomEngine();
+            int raised = 0;
+            engine.Unavailable += () => raised++;
+            engine.ZoomIn();
+            Environment.SetEnvironmentVariable("WINHOST_MAG_FAIL", null);
+            engine.ZoomIn();
+            Assert.False(engine.IsAvailable);
+            Assert.Equal(1f, engine.Level);
+            Assert.Equal(1, raised);
         }
 
         [Fact]

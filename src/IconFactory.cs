@@ -19,7 +19,7 @@ namespace LowVisionZoom
             var look = (size, enabled, Theme.IsDark);
             if (Cache.TryGetValue(look, out var icon)) return icon;
 
-            var color = !enabled ? Color.Gray : look.Item3 ? Color.White : Color.Black;
+            var color = !enabled ? Color.Gray : look.IsDark ? Color.White : Color.Black;
             using var bitmap = new Bitmap(size, size);
             using (var g = Graphics.FromImage(bitmap))
             using (var pen = new Pen(color, size / 8f))

@@ -131,8 +131,8 @@ namespace LowVisionZoom
                         {
                             if (_cleaned) return;
                             // Pick up the activation staged by the second instance, if any.
-                            var uri = LicenseService.TakePendingActivation();
-                            if (uri != null) ActivateFromProtocol(uri);
+                            var key = LicenseService.TakePendingActivation();
+                            if (key != null) ActivateFromProtocol(key);
                         }, null);
                     },
                     state: null,

@@ -17,7 +17,7 @@ namespace LowVisionZoom
         private readonly Settings _settings;
         private readonly ZoomEngine _engine;
         private readonly LicenseService _license;
-        private readonly MouseHook _hook;
+        private readonly MouseHook _mouseHook;
         private readonly KeyboardHook _keyboardHook;
         private readonly ShutdownWindow _shutdownWindow;
         private readonly NotifyIcon _tray;
@@ -43,7 +43,7 @@ namespace LowVisionZoom
             _engine = new ZoomEngine();
             _engine.Unavailable += OnEngineUnavailable;
             _engine.ZoomLimitHit += OnZoomLimitHit;
-            _hook = new MouseHook(_engine);
+            _mouseHook = new MouseHook(_engine);
             _keyboardHook = new KeyboardHook(_engine);
             _shutdownWindow = new ShutdownWindow();
             _shutdownWindow.CloseRequested += OnSystemCloseRequested;
@@ -87,7 +87,7 @@ namespace LowVisionZoom
             _tray.DoubleClick += OnTrayDoubleClick;
             _tray.BalloonTipClicked += OnBalloonTipClicked;
 
-            bool mouseHooked = _hook.Install();
+            bool mouseHooked = _mouseHook.Install();
             bool keyboardHooked = _keyboardHook.Install();
             bool anyInputHooked = mouseHooked || keyboardHooked;
 
@@ -366,7 +366,7 @@ namespace LowVisionZoom
         {
             // Double-click does nothing when the engine is unavailable or no hook is installed,
             // matching the locked Enabled item.
-            if (!_engine.IsAvailable || (!_hook.IsInstalled && !_keyboardHook.IsInstalled)) return;
+            if (!_engine.IsAvailable || (!_mouseHook.IsInstalled && !_keyboardHook.IsInstalled)) return;
             bool newState = !_engine.IsEnabled;
             _enableItem.Checked = newState;
             SetEnabled(newState);
@@ -551,7 +551,7 @@ namespace LowVisionZoom
             // Reset the zoom before disposing the engine.
             try { _engine.ResetInstant(); } catch { }
 
-            _hook.Dispose();
+            _mouseHook.Dispose();
             _keyboardHook.Dispose();
             _engine.Dispose();
             _shutdownWindow.CloseRequested -= OnSystemCloseRequested;
